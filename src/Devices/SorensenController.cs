@@ -2,7 +2,6 @@ using System;
 using IDEA.CommonModels;
 using IDEA.Comm.Uart;
 using IDEA.Hardware.Devices;
-using IDEA.CommonModels.Settings;
 using Serilog;
 using IDEA.Extensions;
 

@@ -1,7 +1,6 @@
 using IDEA.CommonModels;
 using IDEA.Hardware.Devices;
 using IDEA.Hardware.Services;
-using IDEA.MVVM.Cbor;
 using Serilog;
 using SorensenManager.Devices;
 using SorensenManager.Models;
