@@ -46,7 +46,6 @@ namespace IDEA.Hardware.Descriptors
         private const string _baudrateKey = "baudrate";
 
         public Dictionary<string, string> Data { get; } = new();
-        public HardwareDeviceType DeviceType { get; }
         public string Name { get; set; }
         public bool Enabled { get; set; }
         public Rs232ConnectionDescriptor Connection { get; set; }
@@ -61,7 +60,6 @@ namespace IDEA.Hardware.Descriptors
         public Rs232DeviceDescriptor(Rs232ConnectionDescriptor connection, HardwareDeviceType deviceType)
         {
             Connection = connection;
-            DeviceType = deviceType;
         }
 
         public virtual void UpdateEditableData()
