@@ -208,7 +208,7 @@ namespace SorensenManager.Devices
                 SendString($"{cmdSourceVoltage} {voltageToSet}\r");
                 // Reads back the programmed setpoint, not the measured output, so the check passes
                 // even with no load or while current limited.
-                string voltage = SendReceiveString("SOUR:VOLT?\r");
+                string voltage = SendReceiveString($"{cmdSourceVoltage}?\r");
 
                 // Errors, including the range and tolerance failures, are rewrapped with a method
                 // tag; the inner exception is kept only as its message.
@@ -230,7 +230,7 @@ namespace SorensenManager.Devices
         {
             try
             {
-                string voltage = SendReceiveString("MEAS:VOLT?\r");
+                string voltage = SendReceiveString($"{cmdMeasureVoltage}?\r");
 
                 return voltage.Parse<double>();
             }
@@ -252,7 +252,7 @@ namespace SorensenManager.Devices
             try
             {
                 SendString($"{cmdSourceCurrent} {currentToSet}\r");
-                string current = SendReceiveString("SOUR:CURR?\r");
+                string current = SendReceiveString($"{cmdSourceCurrent}?\r");
 
                 double setCurrent = current.Parse<double>();
 
@@ -269,7 +269,7 @@ namespace SorensenManager.Devices
         {
             try
             {
-                string current = SendReceiveString("MEAS:CURR?\r");
+                string current = SendReceiveString($"{cmdMeasureCurrent}?\r");
 
                 return current.Parse<double>();
             }
