@@ -27,7 +27,7 @@ namespace SorensenManager.Services
             {
                 Log.Error(ex, "Could not close sorensen port.");
 
-                OnDeviceCloseError?.Invoke(this, new DeviceErrorEventArgs($"Could not close sorensen", ex));
+                OnDeviceCloseError?.Invoke(this, new DeviceErrorEventArgs("Could not close sorensen", ex));
             }
         }
 
