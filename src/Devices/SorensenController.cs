@@ -210,8 +210,8 @@ namespace SorensenManager.Devices
                 // even with no load or while current limited.
                 string voltage = SendReceiveString($"{cmdSourceVoltage}?\r");
 
-                // Errors, including the range and tolerance failures, are rewrapped with a method
-                // tag; the inner exception is kept only as its message.
+                // Errors here, including the tolerance failure, are rewrapped with a method tag; the
+                // inner exception is kept only as its message.
                 double setVoltage = voltage.Parse<double>();
 
                 if (!IsInTolerance(setVoltage, voltageToSet, 0.2))
